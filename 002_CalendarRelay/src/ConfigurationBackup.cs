@@ -120,3 +120,56 @@ public sealed class ConfigurationBackup
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 }
+
+/// <summary>Reads and checks backup files and the values stored in them.</summary>
+public static class BackupFormat
+{
+    // Relaxed escaping keeps the subscription links in the file readable.
+    public static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        WriteIndented = true,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+    };
+
+    public static string Instance(string id)
+    {
+        if (id.Length is < 1 or > 128 || !id.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.'))
+            throw new BackupException("backup-invalid");
+        return id;
+    }
+
+    public static Dictionary<string, JsonElement> Settings(JsonElement settings)
+    {
+        if (settings.ValueKind != JsonValueKind.Object) throw new BackupException("backup-invalid");
+        var result = new Dictionary<string, JsonElement>();
+        // Clone detaches each value from the request's document, which is disposed after the reply.
+        foreach (var property in settings.EnumerateObject()) result[property.Name] = property.Value.Clone();
+        return result;
+    }
+
+    public static BackupDocument Read(string path)
+    {
+        // The same 2 MiB limit that AtomicWrite keeps for the files it writes.
+        if (new FileInfo(path).Length > 2_097_152) throw new BackupException("backup-limit");
+        BackupDocument? document;
+        try { document = JsonSerializer.Deserialize<BackupDocument>(File.ReadAllBytes(path), Json); }
+        catch (JsonException) { throw new BackupException("backup-invalid"); }
+        if (document is not { Format: "calendar-countdown-settings", Version: 1, Snapshots: not null })
+            throw new BackupException("backup-invalid");
+        foreach (var snapshot in document.Snapshots)
+        {
+            // A missing id is checked as an empty one, which Instance refuses.
+            Instance(snapshot?.InstanceId ?? "");
+            if (snapshot!.Settings is null) throw new BackupException("backup-invalid");
+        }
+        return document;
+    }
+
+    public static string RejectionMessage(string code) => code switch
+    {
+        "backup-invalid" => "the settings or the backup file are not a valid Calendar Countdown backup.",
+        "backup-limit" => "a backup holds at most 32 widgets and 2 MiB.",
+        _ => "the backup could not be accepted."
+    };
+}

@@ -22,6 +22,7 @@ internal sealed class HelperWindow : Form
     private readonly CheckBox startupToggle;
     private readonly Label startupStatus;
     private readonly StartupSettings startup;
+    private readonly int port;
     private bool updatingStartup;
     private bool exiting;
     private bool relayStarted;
@@ -150,6 +151,7 @@ internal sealed class HelperWindow : Form
         string key, StartupSettings startup, int port = 8766, ConfigurationBackup? backups = null)
     {
         this.startup = startup;
+        this.port = port;
         Text = "Calendar Countdown Helper";
         ClientSize = new Size(600, 555);
         ShowInTaskbar = false;
@@ -294,8 +296,7 @@ internal sealed class HelperWindow : Form
         {
             if (!exiting)
             {
-                // The port in this message is fixed text and does not follow the port parameter.
-                status.Text = "Cannot listen on port 8766. Close another helper and retry.";
+                status.Text = $"Cannot listen on port {port}. Close another helper and retry.";
                 tray.ShowBalloonTip(5000, Text, status.Text, ToolTipIcon.Warning);
             }
         }
