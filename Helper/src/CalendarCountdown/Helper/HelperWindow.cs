@@ -148,7 +148,7 @@ internal sealed class HelperWindow : Form
     internal CheckBox StartupToggle => startupToggle;
 
     public HelperWindow(
-        string key, StartupSettings startup, int port = 8766, ConfigurationBackup? backups = null)
+        string key, StartupSettings startup, int port = RelayServer.Port, ConfigurationBackup? backups = null)
     {
         this.startup = startup;
         this.port = port;
