@@ -79,10 +79,10 @@ public sealed class RelayServer : IAsyncDisposable
         {
             if (ctx.Request.Path != "/v1/backup")
             {
-                var request = ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>();
+                var bodyLimit = ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>();
                 // Fetch bodies are capped at 16 KiB, below the 64 KiB server limit that backups
                 // keep. The cap must be set before the body is first read.
-                if (request is not null && !request.IsReadOnly) request.MaxRequestBodySize = 16 * 1024;
+                if (bodyLimit is not null && !bodyLimit.IsReadOnly) bodyLimit.MaxRequestBodySize = 16 * 1024;
             }
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
             // One 20 second budget covers parsing, the upstream fetch and writing the reply. When

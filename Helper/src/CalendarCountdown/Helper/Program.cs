@@ -14,7 +14,7 @@ internal static class Program
         var quietStart = args.Contains("--startup", StringComparer.OrdinalIgnoreCase);
         ApplicationConfiguration.Initialize();
         // The local mutex allows only one helper per user session; a second copy exits at once.
-        using var app = new Mutex(true, @"Local\CalendarCountdown.RequestHelper", out var primary);
+        using var singleInstance = new Mutex(true, @"Local\CalendarCountdown.RequestHelper", out var primary);
         if (!primary)
         {
             // Keep the login launch quiet on a normal Windows sign-in.
